@@ -365,7 +365,7 @@ public partial class MainWindow : Window
     {
         // This method is not async, so a validation failure is thrown straight to the caller
         // instead of inside the returned task.
-        email.Validate(forTest: true);
+        email.Validate(requireConnection: true);
         var message = new NotificationMessage(Guid.NewGuid(), null, TextCatalog.T("テスト"), TextCatalog.T("[WebSiteMonitor] メール通知テスト"),
             TextCatalog.T("WebSiteMonitorからのテスト通知です。スマートフォンでの受信と通知表示を確認してください。"), false, true);
         return notifications.EnqueueAsync(message, new SmtpNotificationSender(email, () => PasswordProtection.UnprotectMail(email)));
@@ -389,8 +389,8 @@ public partial class MainWindow : Window
         try {
             var entries = await Task.Run(() => vm.History.ReadAsync(row.Definition.Id, vm.Settings.LogRetentionDays));
             var observations = await Task.Run(() => vm.Journal.ReadAsync(row.Definition.Id, vm.Settings.LogRetentionDays));
-            var incidents = IncidentReport.Build(entries, observations.Observations, observations.MetadataCorrupt || observations.SkippedLines > 0 || entries.Count >= 2000);
-            new IncidentWindow(row.Name, incidents, observations.MetadataCorrupt || entries.Count >= 2000, observations.SkippedLines) { Owner = this }.ShowDialog();
+            var incidents = IncidentReport.Build(entries, observations.Items, observations.Truncated || observations.Skipped > 0 || entries.Count >= 2000);
+            new IncidentWindow(row.Name, incidents, observations.Truncated || entries.Count >= 2000, observations.Skipped) { Owner = this }.ShowDialog();
         }
         catch (Exception ex) { UiMessage.Show(TextCatalog.T("履歴を読み込めません。\n") + ex.Message); }
         finally { historyOpening = false; }

@@ -50,6 +50,37 @@ public sealed record AppSettings
     }
 }
 
+/// <summary>One monitored site; Id keys its journal, history and badge across edits.</summary>
+public sealed record MonitorDefinition
+{
+    public Guid Id { get; init; } = Guid.NewGuid();
+    public string Name { get; init; } = "";
+    public string Url { get; init; } = "";
+    public bool Enabled { get; init; } = true;
+    public int IntervalSeconds { get; init; } = 60;
+    public int TimeoutSeconds { get; init; } = 10;
+    public int ExpectedStatus { get; init; } = 200;
+    /// <summary>Empty means the body is not searched, so ContentMatched stays null.</summary>
+    public string ExpectedText { get; init; } = "";
+    public string Username { get; init; } = "";
+    public string ProtectedPassword { get; init; } = "";
+
+    /// <summary>
+    /// Only absolute http(s) URLs without user info are checked or opened; credentials belong in
+    /// Username and ProtectedPassword.
+    /// </summary>
+    public void Validate()
+    {
+        if (string.IsNullOrWhiteSpace(Name)) throw new ArgumentException("名前を入力してください。");
+        if (!Uri.TryCreate(Url, UriKind.Absolute, out var uri) || uri.Scheme is not ("http" or "https") || uri.UserInfo.Length > 0)
+            throw new ArgumentException("URLはhttp://またはhttps://で始まる形式で、ユーザー情報を含めずに入力してください。");
+        if (IntervalSeconds is < 10 or > 86400) throw new ArgumentException("確認間隔は10～86400秒で指定してください。");
+        if (TimeoutSeconds is < 1 or > 120) throw new ArgumentException("タイムアウトは1～120秒で指定してください。");
+        if (ExpectedStatus is < 100 or > 599) throw new ArgumentException("期待するHTTPステータスは100～599で指定してください。");
+        if (ExpectedText is null || Username is null || ProtectedPassword is null) throw new ArgumentException("監視対象の設定が不正です。");
+    }
+}
+
 public sealed record CheckResult(
     bool Success,
     int? StatusCode,

@@ -20,7 +20,7 @@ public static class TextCatalog
     /// English is used only in "en" mode when it has the key; otherwise Japanese, then the key
     /// itself.
     /// </summary>
-    public static string T(string key) =>
+    public static string T(this string key) =>
         Language == "en" && English.TryGetValue(key, out var value) ? value :
         Japanese.TryGetValue(key, out var ja) ? ja : key;
 
@@ -31,7 +31,7 @@ public static class TextCatalog
     /// In English mode, translates a whole message, else a known prefix before the first ": " plus
     /// the rest recursively, else each line; null gives "".
     /// </summary>
-    public static string Error(string? text)
+    public static string Error(this string? text)
     {
         if (string.IsNullOrEmpty(text) || Language != "en") return text ?? "";
         if (English.TryGetValue(text, out var direct)) return direct;
