@@ -57,7 +57,7 @@ public class JsonStoreTests
     }
 
     [Fact]
-    public async Task ReadSettingsThatBreakTheirRulesFailValidation()
+    public async Task ReadAppSettingsThatBreakTheirRulesFailValidation()
     {
         using var folder = new TempFolder();
         var path = Path.Combine(folder.Path, "settings.json");
@@ -68,7 +68,16 @@ public class JsonStoreTests
                      """{"MaxResponseBytes":100}""", """{"FailureThreshold":0}""", """{"LogRetentionDays":0}""", """{"Width":100}""", """{"ColumnWidths":null}""" })
             Assert.Throws<ArgumentException>((await Read(json)).Validate);
 
-        // E-mail shape rules hold even while sending is off; the connection rules only when it is on.
+    }
+
+    [Fact]
+    public async Task ReadEmailSettingsThatBreakTheirRulesFailValidation()
+    {
+        using var folder = new TempFolder();
+        var path = Path.Combine(folder.Path, "settings.json");
+        async Task<AppSettings> Read(string json) { await File.WriteAllTextAsync(path, json); return (await JsonStore.ReadFileAsync<AppSettings>(path))!; }
+
+        // Shape rules hold even while sending is off; the connection rules only when it is on.
         Assert.Throws<ArgumentException>((await Read("""{"Email":{"Port":0}}""")).Validate);
         Assert.Throws<ArgumentException>((await Read("""{"Email":{"Host":"a\u0007b"}}""")).Validate);
         (await Read("""{"Email":{"Enabled":false,"Host":""}}""")).Validate();
