@@ -52,7 +52,7 @@ public sealed class ResourceDiagnostics(string directory, Func<DiagnosticsSnapsh
                 if (DateTime.TryParseExact(Path.GetFileNameWithoutExtension(file), "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var day) && day < oldest)
                     File.Delete(file);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
+        catch (Exception ex)
         {
             try { reportError(TextCatalog.T("診断ログを保存できません。") + "\n" + ex.Message); } catch { }
         }
