@@ -66,7 +66,7 @@ public sealed class DashboardViewModel : INotifyPropertyChanged, IAsyncDisposabl
 			row.Result=result;
 			if(row.Tracker.ConfirmedHealthy==false && !result.Success && settings.EffectiveRecentIncidentWindow>TimeSpan.Zero) row.RecentIncident=result.CheckedAt;
 			row.Next=Running && definition.Enabled ? result.CheckedAt.AddSeconds(definition.IntervalSeconds) : null;
-			Refresh();
+			RefreshCounts();
 			if(transition is not null) Transitioned?.Invoke(row,transition);
 			try
 			{
@@ -96,11 +96,9 @@ public sealed class DashboardViewModel : INotifyPropertyChanged, IAsyncDisposabl
 		foreach(MonitorRow row in Rows) row.RecentIncident=found.TryGetValue(row.Definition.Id,out DateTimeOffset at) ? at : null;
 	}
 	public async void LoadFavicon(MonitorRow row) { if(Settings.ShowFavicons) row.Favicon=await favicons.GetAsync(row.Url); }
-	public void Refresh()
-	{
-		foreach(string name in new[]{nameof(HealthyCount),nameof(UnhealthyCount),nameof(PendingCount),nameof(Running)}) PropertyChanged?.Invoke(this,new PropertyChangedEventArgs(name));
-		View.Refresh();
-	}
+	public void Refresh() { RefreshCounts(); View.Refresh(); }
+	/// <summary>A check changes only its own row, which notifies by itself, so it rebuilds the counts and not the whole view.</summary>
+	void RefreshCounts() { foreach(string name in new[]{nameof(HealthyCount),nameof(UnhealthyCount),nameof(PendingCount),nameof(Running)}) PropertyChanged?.Invoke(this,new PropertyChangedEventArgs(name)); }
 	/// <summary>One message at a time, so a failing disk does not stack a dialog per check.</summary>
 	public void ReportServiceError(string text)
 	{
