@@ -10,7 +10,8 @@ public class TextCatalogTests : IDisposable
     private static readonly Regex Japanese = new(@"[\u3000-\u9fff\uff00-\uffef]");
 
     /// <summary>
-    /// Every Japanese literal in the sources and every {local:Tr …} text of the XAML. A literal
+    /// Every Japanese literal in the sources, each one passed straight to T or F (which the
+    /// pairing of quotes misses inside an interpolated string), and every {local:Tr …} text of the XAML. A literal
     /// ending in ": " is a prefix that Error translates without its separator. Left out: the
     /// catalog itself, the words FailureCode looks for, and the markers that hide header values.
     /// </summary>
@@ -21,7 +22,7 @@ public class TextCatalogTests : IDisposable
         {
             if (file.EndsWith("TextCatalog.cs") || file.EndsWith("CheckObservation.cs")) continue;
             foreach (var line in File.ReadLines(file).Where(l => !l.TrimStart().StartsWith("//")))
-                foreach (Match m in Regex.Matches(line, @"""((?:[^""\\\n]|\\.)*)"""))
+                foreach (Match m in Regex.Matches(line, @"""((?:[^""\\\n]|\\.)*)""").Concat(Regex.Matches(line, @"\b[TF]\(""((?:[^""\\\n]|\\.)*)""")))
                     if (Japanese.IsMatch(m.Groups[1].Value) && !Regex.IsMatch(m.Groups[1].Value, "非表示|以下省略"))
                         yield return Regex.Unescape(m.Groups[1].Value) is var text && text.EndsWith(": ") ? text[..^2] : text;
         }
