@@ -16,8 +16,8 @@ public sealed class App : Application
 		AppSettings settings=await LoadAsync("settings.json",new AppSettings(),value=>value.Validate());
 		TextCatalog.Language=settings.Language;
 		List<MonitorDefinition> monitors=await LoadAsync("monitors.json",new List<MonitorDefinition>(),JsonStore.ValidateMonitors);
-		try { await new HistoryStore(JsonStore.DefaultDirectory).CleanupAsync(settings.LogRetentionDays); } catch(IOException) { }
 		DashboardViewModel vm=new(settings,monitors);
+		try { await vm.History.CleanupAsync(settings.LogRetentionDays); } catch(IOException) { }
 		MainWindow window=new(vm); MainWindow=window;
 		window.InitializeForStartup();
 		// Applied once the main window exists, so it takes the theme's Window style too.
