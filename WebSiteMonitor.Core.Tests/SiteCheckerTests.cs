@@ -95,13 +95,16 @@ public class SiteCheckerTests
                 checkedSite.Url, site.IntervalSeconds, site.TimeoutSeconds, 2, ExpectedStatus: site.ExpectedStatus), 30);
         }
         var (items, truncated, skipped) = await journal.ReadAsync(site.Id, 30);
-        var incident = Assert.Single(IncidentReport.Build([], items, truncated || skipped > 0));
+        // A check journaled without a result inside the failure streak stays out of the evidence.
+        var incident = Assert.Single(IncidentReport.Build([], [.. items, items[1] with { Result = null, At = items[1].At.AddTicks(1) }], truncated || skipped > 0));
 
         Assert.Equal([true, false, true], transitions.Select(t => t.Healthy));
         Assert.Equal(items[2].At, incident.ConfirmedAt);
         Assert.Equal(items[4].At, incident.RecoveredAt);
         Assert.Equal(4, incident.Checks.Count);
         Assert.Equal("HttpStatus (404) ×3", incident.PrimaryError);
+        Assert.Contains("| 404 |", IncidentReport.Markdown("A", incident));
+        Assert.Contains("\"HttpStatus\"", IncidentReport.Csv(incident));
         Assert.NotNull(items[1].FailureExchange);
         Assert.Null(items[0].FailureExchange);
     }

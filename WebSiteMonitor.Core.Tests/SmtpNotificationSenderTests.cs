@@ -24,6 +24,18 @@ public class SmtpNotificationSenderTests
         }
     }
 
+    /// <summary>A sender that gives up through its own time-out, while the queue goes on.</summary>
+    private sealed class TimingOutSender : INotificationSender
+    {
+        public string Channel => "Desktop";
+        public async Task<NotificationReceipt> SendAsync(NotificationMessage message, CancellationToken cancellationToken)
+        {
+            using var limit = new CancellationTokenSource(TimeSpan.FromMilliseconds(10));
+            await Task.Delay(Timeout.Infinite, limit.Token);
+            return new(true, "Shown");
+        }
+    }
+
     /// <summary>The certificate that the test command made and trusted through SSL_CERT_FILE.</summary>
     private static X509Certificate2 TrustedCertificate()
     {
@@ -119,5 +131,10 @@ public class SmtpNotificationSenderTests
         Assert.Empty(untrustedInbox.Mails);
         var log = File.ReadAllLines(Directory.GetFiles(Path.Combine(folder.Path, "logs", "notifications")).Single());
         Assert.Equal(3, log.Count(line => line.Contains("\"Accepted\":false")));
+
+        var failures = new List<string>();
+        await using (var queue = new NotificationQueue(folder.Path, () => 30, failures.Add))
+            Assert.Equal(new NotificationReceipt(false, "SenderError"), Assert.Single(await queue.EnqueueAsync(NotificationMessage.TestMessage(), new TimingOutSender())));
+        Assert.Equal(TextCatalog.F("Notification.Failed", "Desktop", "SenderError"), Assert.Single(failures));
     }
 }

@@ -50,7 +50,7 @@ public sealed class CheckJournal(string directory)
         {
             Directory.CreateDirectory(Folder);
             // One file per UTC day, and pruning parses exactly this name format.
-            await File.AppendAllTextAsync(Path.Combine(Folder, item.At.UtcDateTime.ToString("yyyy-MM-dd") + ".jsonl"), JsonSerializer.Serialize(item) + "\n", System.Text.Encoding.UTF8);
+            await File.AppendAllTextAsync(Path.Combine(Folder, item.At.UtcDateTime.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + ".jsonl"), JsonSerializer.Serialize(item) + "\n", System.Text.Encoding.UTF8);
             Prune(retentionDays);
         }
         finally { gate.Release(); }

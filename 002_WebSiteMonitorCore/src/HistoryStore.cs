@@ -27,7 +27,7 @@ public sealed class HistoryStore(string directory)
             // The UTC date of CheckedAt picks the file, so its name parses back in Prune.
             var file = Path.Combine(
                 Logs,
-                entry.Result.CheckedAt.UtcDateTime.ToString("yyyy-MM-dd") + ".jsonl");
+                entry.Result.CheckedAt.UtcDateTime.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + ".jsonl");
             await File.AppendAllTextAsync(
                 file,
                 JsonSerializer.Serialize(entry) + '\n',

@@ -61,7 +61,7 @@ public static class IncidentReport
                 {
                     current = new Incident { ConfirmedAt = item.At, LastHealthy = lastHealthy, FirstFailure = firstFailure,
                         Incomplete = damaged, Evidence = damaged ? "記録欠損あり" : "観測記録" };
-                    current.Checks.AddRange(observations.Where(o => o.Kind == "check" && o.At < item.At &&
+                    current.Checks.AddRange(observations.Where(o => o.Kind == "check" && o.Result is not null && o.At < item.At &&
                         o.At >= firstFailure && o.SessionId == item.SessionId));
                     result.Add(current);
                 }

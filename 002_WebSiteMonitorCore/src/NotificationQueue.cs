@@ -43,10 +43,10 @@ public sealed class NotificationQueue : IAsyncDisposable
             {
                 NotificationReceipt receipt;
                 // Cancellation is checked before each sender, so after disposal the remaining
-                // senders are not called. Other exceptions become "SenderError", and the loop
-                // keeps running.
+                // senders are not called. Other exceptions, a sender's own time-out among them,
+                // become "SenderError", and the loop keeps running.
                 try { ending.Token.ThrowIfCancellationRequested(); receipt = await sender.SendAsync(job.Message, ending.Token); }
-                catch (OperationCanceledException) { receipt = new(false, "Canceled"); } catch { receipt = new(false, "SenderError"); }
+                catch (OperationCanceledException) when (ending.IsCancellationRequested) { receipt = new(false, "Canceled"); } catch { receipt = new(false, "SenderError"); }
                 results.Add(receipt);
                 // A logging failure is reported but never changes the receipt.
                 try
@@ -55,7 +55,7 @@ public sealed class NotificationQueue : IAsyncDisposable
                     Directory.CreateDirectory(directory);
                     var record = new { TimestampLocal = now, NotificationId = job.Message.Id, MonitorId = job.Message.MonitorId, Recovery = job.Message.Recovery, Test = job.Message.Test, Channel = sender.Channel, Accepted = receipt.Accepted, Outcome = receipt.Outcome };
                     // The file is named by UTC date, while the record holds local time.
-                    await File.AppendAllTextAsync(Path.Combine(directory, now.UtcDateTime.ToString("yyyy-MM-dd") + ".jsonl"), JsonSerializer.Serialize(record) + "\n");
+                    await File.AppendAllTextAsync(Path.Combine(directory, now.UtcDateTime.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + ".jsonl"), JsonSerializer.Serialize(record) + "\n");
                     // 現在日を含めた日数だけ保持する。
                     var oldest = DateTime.UtcNow.Date.AddDays(1 - Math.Clamp(retentionDays(), 1, 3650));
                     // With retention 7, files dated before today minus six days are deleted. Files

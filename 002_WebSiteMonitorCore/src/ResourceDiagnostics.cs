@@ -45,7 +45,7 @@ public sealed class ResourceDiagnostics(string directory, Func<DiagnosticsSnapsh
                 ManagedHeapBytes = GC.GetTotalMemory(false), process.HandleCount, ThreadCount = process.Threads.Count,
             };
             Directory.CreateDirectory(Folder);
-            await File.AppendAllTextAsync(Path.Combine(Folder, now.UtcDateTime.ToString("yyyy-MM-dd") + ".jsonl"), JsonSerializer.Serialize(record) + "\n");
+            await File.AppendAllTextAsync(Path.Combine(Folder, now.UtcDateTime.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + ".jsonl"), JsonSerializer.Serialize(record) + "\n");
             // Keeps today plus the previous days-1 UTC days; files whose names are not a date stay.
             var oldest = DateTime.UtcNow.Date.AddDays(1 - Math.Clamp(retentionDays(), 1, 3650));
             foreach (var file in Directory.EnumerateFiles(Folder, "*.jsonl"))
