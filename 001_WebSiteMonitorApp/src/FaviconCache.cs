@@ -74,7 +74,7 @@ public sealed class FaviconCache : IAsyncDisposable
 			if(!ValidImage(data)) return null;
 			using MemoryStream stream=new(data); BitmapImage image=new(); image.BeginInit(); image.CacheOption=BitmapCacheOption.OnLoad; image.DecodePixelWidth=16; image.StreamSource=stream; image.EndInit(); image.Freeze(); return image;
 		}
-		catch(Exception error) when(error is IOException or HttpRequestException or OperationCanceledException or NotSupportedException or ArgumentException or System.Runtime.InteropServices.COMException or System.Security.SecurityException) { return null; }
+		catch(Exception error) when(error is IOException or FormatException or HttpRequestException or OperationCanceledException or NotSupportedException or ArgumentException or System.Runtime.InteropServices.COMException or System.Security.SecurityException) { return null; }
 		finally { if(entered) parallel.Release(); }
 	}
 	/// <summary>Accepts PNG and practically bounded ICO files without OS icon parsing.</summary>
