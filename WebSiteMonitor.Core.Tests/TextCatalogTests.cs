@@ -18,7 +18,9 @@ public class TextCatalogTests : IDisposable
     private static IEnumerable<string> SourceTexts()
     {
         var root = AppContext.BaseDirectory[..AppContext.BaseDirectory.IndexOf("WebSiteMonitor.Core.Tests", StringComparison.Ordinal)];
-        foreach (var file in Directory.EnumerateFiles(root, "*.cs", SearchOption.AllDirectories).Where(f => f.Contains("/src/")))
+        var sources = new[] { "WebSiteMonitor.Core", "001_WebSiteMonitorApp" }.SelectMany(part => Directory.EnumerateFiles(Path.Combine(root, part), "*.*", SearchOption.AllDirectories))
+            .Where(f => !f.Contains("/obj/") && !f.Contains("/bin/")).ToList();
+        foreach (var file in sources.Where(f => f.EndsWith(".cs")))
         {
             if (file.EndsWith("TextCatalog.cs") || file.EndsWith("CheckObservation.cs")) continue;
             foreach (var line in File.ReadLines(file).Where(l => !l.TrimStart().StartsWith("//")))
@@ -26,7 +28,7 @@ public class TextCatalogTests : IDisposable
                     if (Japanese.IsMatch(m.Groups[1].Value) && !Regex.IsMatch(m.Groups[1].Value, "非表示|以下省略"))
                         yield return Regex.Unescape(m.Groups[1].Value) is var text && text.EndsWith(": ") ? text[..^2] : text;
         }
-        foreach (var file in Directory.EnumerateFiles(root, "*.xaml", SearchOption.AllDirectories).Where(f => f.Contains("/src/")))
+        foreach (var file in sources.Where(f => f.EndsWith(".xaml")))
             foreach (Match m in Regex.Matches(File.ReadAllText(file), @"\{local:Tr ([^}]+)\}")) yield return m.Groups[1].Value;
     }
 
