@@ -50,19 +50,19 @@ public static class RecentIncidentReader
                         var row = document.RootElement;
                         if (!row.TryGetProperty("MonitorId", out var value) || !value.TryGetGuid(out var id) || !ids.Contains(id))
                             continue;
-                        if (!row.TryGetProperty("Result", out var result1) || result1.ValueKind != JsonValueKind.Object) continue;
+                        if (!row.TryGetProperty("Result", out var checkResult) || checkResult.ValueKind != JsonValueKind.Object) continue;
                         // Rows with Kind count only as "check" rows where ConfirmedHealthy and
                         // Result.Success are both false; rows without Kind count when Healthy is
                         // false or when a true Healthy follows a false PreviousHealthy.
                         bool incident = row.TryGetProperty("Kind", out var kind)
                             ? kind.GetString() == "check" && row.TryGetProperty("ConfirmedHealthy", out var confirmed) && confirmed.ValueKind == JsonValueKind.False
-                                && result1.TryGetProperty("Success", out var success) && success.ValueKind == JsonValueKind.False
+                                && checkResult.TryGetProperty("Success", out var success) && success.ValueKind == JsonValueKind.False
                             : ((row.TryGetProperty("Healthy", out var legacyHealthy) && legacyHealthy.ValueKind == JsonValueKind.False)
                                 || (row.TryGetProperty("Healthy", out legacyHealthy) && legacyHealthy.ValueKind == JsonValueKind.True
                                     && row.TryGetProperty("PreviousHealthy", out var previousHealthy) && previousHealthy.ValueKind == JsonValueKind.False));
                         // The day filter is coarse, so each row is checked against the exact
                         // cutoff.
-                        if (!incident || !result1.TryGetProperty("CheckedAt", out var timestamp) || !timestamp.TryGetDateTimeOffset(out var checkedAt) || checkedAt < cutoff) continue;
+                        if (!incident || !checkResult.TryGetProperty("CheckedAt", out var timestamp) || !timestamp.TryGetDateTimeOffset(out var checkedAt) || checkedAt < cutoff) continue;
                         // Keeps the latest time; an equal time keeps the first seen.
                         if (!result.TryGetValue(id, out var current) || checkedAt > current) result[id] = checkedAt;
                     }

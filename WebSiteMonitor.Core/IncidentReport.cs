@@ -122,12 +122,12 @@ public static class IncidentReport
         text.AppendLine("Error: " + Safe(item.PrimaryError));
         text.AppendLine(TextCatalog.T("時刻は観測値です。実際の停止・復旧時刻やサーバー側の原因を断定しません。"));
         text.AppendLine("\n| Start | End | HTTP | ms | Content | Error / Detail | Interval / Timeout / Threshold / Expected HTTP |\n|---|---|---|---:|---|---|---|");
-        foreach (var item2 in item.Checks)
+        foreach (var check in item.Checks)
         {
-            var r = item2.Result!;
-            text.AppendLine($"| {r.StartedAt:O} | {item2.At:O} | {r.StatusCode?.ToString() ?? "No response"} | {r.ElapsedMs} | {r.ContentMatched} | {Safe(r.Error)} / {Safe(r.DiagnosticCode)} | {item2.IntervalSeconds}s / {item2.TimeoutSeconds}s / {item2.FailureThreshold} / {item2.ExpectedStatus} |");
+            var r = check.Result!;
+            text.AppendLine($"| {r.StartedAt:O} | {check.At:O} | {r.StatusCode?.ToString() ?? "No response"} | {r.ElapsedMs} | {r.ContentMatched} | {Safe(r.Error)} / {Safe(r.DiagnosticCode)} | {check.IntervalSeconds}s / {check.TimeoutSeconds}s / {check.FailureThreshold} / {check.ExpectedStatus} |");
             // Stops the exchange text from closing the code fence early.
-            if (item2.FailureExchange is { } exchange) text.AppendLine("\n```text\n" +
+            if (check.FailureExchange is { } exchange) text.AppendLine("\n```text\n" +
                 exchange.Format(r).Replace("```", "'''") + "\n```\n");
         }
         return text.ToString();
@@ -135,7 +135,7 @@ public static class IncidentReport
 
     public static string Csv(Incident item)
     {
-        static string Q(string text)
+        static string Quote(string text)
         {
             // Prevent spreadsheet formula execution while preserving the original URL/error text.
             if (text.TrimStart().StartsWith('=') || text.TrimStart().StartsWith('+') ||
@@ -154,7 +154,7 @@ public static class IncidentReport
                 r.StatusCode?.ToString() ?? "", r.ElapsedMs.ToString(), r.ContentMatched?.ToString() ?? "", r.Error,
                 observation.Url, observation.IntervalSeconds.ToString(), observation.TimeoutSeconds.ToString(),
                 observation.FailureThreshold.ToString(), observation.ExpectedStatus.ToString(), r.DiagnosticCode
-            }.Select(Q)));
+            }.Select(Quote)));
         }
         // Incidents without checks, such as legacy ones, still get one row carrying their recorded
         // error code.
@@ -163,7 +163,7 @@ public static class IncidentReport
             text.AppendLine(string.Join(",", new[] {
                 item.ConfirmedAt.ToString("O"), item.RecoveredAt?.ToString("O") ?? "", item.InterruptedAt?.ToString("O") ?? "",
                 TextCatalog.T(item.Evidence), "", "", "", "", "", item.LegacyError, "", "", "", "", "", ""
-            }.Select(Q)));
+            }.Select(Quote)));
         }
         return text.ToString();
     }
