@@ -197,7 +197,7 @@ public partial class MainWindow : Window
     }
     private async void Delete_Click(object s, RoutedEventArgs e)
     {
-        if (Grid.SelectedItem is MonitorRow row && !row.Busy && UiMessage.Show(TextCatalog.F(TextCatalog.T("「{0}」を削除しますか？"), row.Name), TextCatalog.T("削除"), MessageBoxButton.YesNo) == MessageBoxResult.Yes) {
+        if (Grid.SelectedItem is MonitorRow row && !row.Busy && UiMessage.Show(TextCatalog.F("「{0}」を削除しますか？", row.Name), TextCatalog.T("削除"), MessageBoxButton.YesNo) == MessageBoxResult.Yes) {
             vm.RecordBoundary("site-removed", row.Definition.Id);
             vm.Rows.Remove(row); await PersistAsync();
         }
@@ -556,7 +556,7 @@ public partial class MainWindow : Window
     }
     private void RowDragOver(object sender, DragEventArgs e)
     {
-        e.Effects = e.Data.GetData(RowFormat) is MonitorRow && vm.Rows.Contains((MonitorRow)e.Data.GetData(RowFormat)!) && FindRow(e.OriginalSource as DependencyObject)?.Item is MonitorRow ? DragDropEffects.Move : DragDropEffects.None;
+        e.Effects = e.Data.GetData(RowFormat) is MonitorRow dragged && vm.Rows.Contains(dragged) && FindRow(e.OriginalSource as DependencyObject)?.Item is MonitorRow ? DragDropEffects.Move : DragDropEffects.None;
         e.Handled = true;
     }
     private async void RowDrop(object sender, DragEventArgs e)
